@@ -29,7 +29,7 @@ internal class Guard {
     static readonly HashSet<string> Hits=new HashSet<string>();
     const long BuiltInRevision=2026110401;
     const int MaxFeedBytes=4*1024*1024;
-    const string FeedUrl="https://updates.example/tv-box-guard/rules/current.tzg";
+    static readonly string FeedUrl=Environment.GetEnvironmentVariable("TVBOXGUARD_FEED_URL")??"https://updates.example/tv-box-guard/rules/current.tzg";
     static readonly string FeedPath=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"TvBoxGuard","current.tzg");
     static long rulesRevision=BuiltInRevision;
     sealed class RuleSet{internal long Revision;internal Dictionary<string,List<string[]>> Entries=new Dictionary<string,List<string[]>>(StringComparer.OrdinalIgnoreCase);}
