@@ -390,7 +390,7 @@ internal class Guard {
         /// Disable and Remove are enabled only while the selected box is still the one scanned and
         /// a target is chosen.
         /// </summary>
-        void ControlsState(){bool idle=!busy&&!refreshing;bool u=available&&idle;search.Enabled=connect.Enabled=pair.Enabled=idle;device.Enabled=u;start.Enabled=u&&Selected!=null&&Selected.Ready;bool done=u&&scanned&&Selected!=null&&Key(Selected)==bound&&target.SelectedIndex>=0;disable.Enabled=remove.Enabled=done;languages.Enabled=!busy;open.Enabled=File.Exists(lastReport);progress.Style=busy||refreshing?ProgressBarStyle.Marquee:ProgressBarStyle.Blocks;}
+        void ControlsState(){bool idle=!busy&&!refreshing;bool usable=available&&idle;search.Enabled=connect.Enabled=pair.Enabled=idle;device.Enabled=usable;start.Enabled=usable&&Selected!=null&&Selected.Ready;bool changeable=usable&&scanned&&Selected!=null&&Key(Selected)==bound&&target.SelectedIndex>=0;disable.Enabled=remove.Enabled=changeable;languages.Enabled=!busy;open.Enabled=File.Exists(lastReport);progress.Style=busy||refreshing?ProgressBarStyle.Marquee:ProgressBarStyle.Blocks;}
         static string Key(Box b){return b==null?"":b.Address+"|"+b.Id;}
         void Selection(){Box b=Selected;if(b!=null&&Guard.Endpoint(b.Address))address.Text=b.Address;
             deviceHint.Text=b==null?L("Включите отладку на ТВ. Выберите «Найти приставки» или введите адрес Wi-Fi."):
