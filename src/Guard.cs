@@ -500,7 +500,7 @@ internal class Guard {
         }
         void AddHeader(TableLayoutPanel root,Label title){TableLayoutPanel row=new TableLayoutPanel{AutoSize=true,Dock=DockStyle.Fill,ColumnCount=2,BackColor=navy,Tag="header",Margin=Padding.Empty};row.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,100));row.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute,330));title.Tag="header";row.Controls.Add(title,0,0);
             FlowLayoutPanel tools=Row();tools.Tag="header";tools.WrapContents=false;tools.Dock=DockStyle.Fill;tools.AutoSizeMode=AutoSizeMode.GrowAndShrink;tools.Padding=new Padding(4,7,7,3);
-            Label ll=Caption(L("Язык"));ll.Tag="header";tools.Controls.Add(ll);languages.DropDownStyle=ComboBoxStyle.DropDownList;languages.Width=104;languages.Items.AddRange(new[]{"Русский","English","Українська"});languages.SelectedIndex=language;languages.Anchor=AnchorStyles.Left;tools.Controls.Add(languages);
+            Label languageLabel=Caption(L("Язык"));languageLabel.Tag="header";tools.Controls.Add(languageLabel);languages.DropDownStyle=ComboBoxStyle.DropDownList;languages.Width=104;languages.Items.AddRange(new[]{"Русский","English","Українська"});languages.SelectedIndex=language;languages.Anchor=AnchorStyles.Left;tools.Controls.Add(languages);
             night.Anchor=AnchorStyles.Left;night.AutoSize=true;night.Tag="header";night.Text=L("Тёмная тема");night.Checked=dark;tools.Controls.Add(night);
             row.Controls.Add(tools,1,0);AddLine(root,row);}
         static IEnumerable<Control> Desc(Control c){foreach(Control k in c.Controls){yield return k;foreach(Control x in Desc(k))yield return x;}}
